@@ -26,7 +26,7 @@ namespace CloseEnduranceGamingProcess
             }
             if (ETW != null)
             {
-                ETW.WriteMessageEvent(msg.ToString());
+                ETW.WriteMessageEvent(msg);
             }
         }
 
