@@ -36,8 +36,7 @@ namespace CloseEnduranceGamingProcess
             {
                 for (int i=0;i<args.Length;i++)
                 {
-                    string arg = args[i];
-                    switch(arg)
+                    switch(args[i])
                     {
                         case "-logfile":
                             // The flag consumes the next argument as its value; a flag given last
